@@ -9,6 +9,7 @@ namespace Launcher.Tests
         const string Client = "\"client\": {\"file\": \"http://127.0.0.1:8099/client.zip\", \"version\": \"1.4.2\"}";
         const string Workshop = "\"workshop\": {\"file\": \"http://127.0.0.1:8099/workshop.zip\", \"version\": \"0.9\"}";
         const string LauncherEntry = "\"launcher\": {\"file\": \"http://127.0.0.1:8099/Launcher.exe\", \"version\": 7}";
+        const string Updater = "\"updater\": {\"file\": \"http://127.0.0.1:8099/Updater.exe\", \"version\": \"3\"}";
         const string AdminClient = "\"admin-client\": {\"file\": \"http://127.0.0.1:8099/admin.zip\", \"version\": \"2.0\"}";
 
         // Reads the bundle as MainWindow.buildVersionData does.
@@ -32,8 +33,7 @@ namespace Launcher.Tests
         [Fact]
         public void CompleteBundleHoldsEachEntry()
         {
-            VersionData data = Read(Bundle(Client, Workshop, LauncherEntry,
-                "\"updater\": {\"file\": \"http://127.0.0.1:8099/Updater.exe\", \"version\": \"3\"}", AdminClient));
+            VersionData data = Read(Bundle(Client, Workshop, LauncherEntry, Updater, AdminClient));
 
             Assert.False(data.isNull);
             Assert.Equal("http://127.0.0.1:8099/client.zip", data.Client.File);
@@ -46,8 +46,7 @@ namespace Launcher.Tests
         [Fact]
         public void BundleWithoutAdminClientIsNotNull()
         {
-            VersionData data = Read(Bundle(Client, Workshop, LauncherEntry,
-                "\"updater\": {\"file\": \"http://127.0.0.1:8099/Updater.exe\", \"version\": \"3\"}"));
+            VersionData data = Read(Bundle(Client, Workshop, LauncherEntry, Updater));
 
             Assert.False(data.isNull);
             Assert.True(data.AdminClient.isNull);
